@@ -17,7 +17,8 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
         {
             get
             {
-               // Created on first use in each session. Each save appends one entry.
+               // Created on first use in each session. Each save appends one entry, and only the
+               // newest nine are kept.
                if (Session["ViewStateInSession"] == null)
                    Session["ViewStateInSession"] = new List<KeyValuePair<string, string>>();
 
@@ -101,7 +102,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
 
             string viewStateBase64 = Convert.ToBase64String(viewStateBytes);
             
-            //get the url up until the aspx
+            //get the page's path, without the query
             //so www.test.com/folder/default.aspx?param=true
             //   o                                          v
             //   l                                          l
@@ -109,20 +110,23 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
             //   y                                          l
             //   V                                          v
             //www.test.com/folder/default.aspx 
-            string url = this.Context.Request.RawUrl.Substring(0, this.Context.Request.RawUrl.IndexOf("aspx") + 4);
+            string url = this.Context.Request.FilePath;
             string viewStateIndex = "";
             switch (Util.GetMode().ToLower())
             {
                 case "session":
                 default:
 
-                    // The key keeps time only to the second, so two saves of one page from one
-                    // address in the same second share a key.
-                    viewStateIndex = Request.UserHostAddress.ToString() + '@' + url + '@' + DateTime.Now.ToString();
+                    // The key keeps time to the tick, so two saves of one page from one address
+                    // get two keys.
+                    viewStateIndex = Request.UserHostAddress.ToString() + '@' + url + '@' + DateTime.Now.ToString("o");
 
                     KeyValuePair<string, string> p = new KeyValuePair<string, string>(viewStateIndex, viewStateBase64);
 
                     ViewStateInSession.Add(p);
+
+                    if (ViewStateInSession.Count > 9)
+                        ViewStateInSession.RemoveAt(0);
 
                     break;
                 

@@ -81,9 +81,11 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
         
         public static string GetViewState(string ip, string url, DateTime timestamp)
         {
-            // Uses the default database named in configuration.
+            // Uses the default database named in configuration. Only the session that saved the
+            // state gets it back.
             Database mydatabase = DatabaseFactory.CreateDatabase();
             DbCommand cmd = mydatabase.GetStoredProcCommand("ViewStateSource_GET");
+            mydatabase.AddInParameter(cmd, "session", DbType.String, HttpContext.Current.Session.SessionID);
             mydatabase.AddInParameter(cmd, "ip", DbType.String, ip);
             mydatabase.AddInParameter(cmd, "url", DbType.String, url);
             mydatabase.AddInParameter(cmd, "timestamp", DbType.DateTime, timestamp);
@@ -96,6 +98,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
         {
             Database mydatabase = DatabaseFactory.CreateDatabase();
             DbCommand cmd = mydatabase.GetStoredProcCommand("ViewStateSource_ADD");
+            mydatabase.AddInParameter(cmd, "session", DbType.String, HttpContext.Current.Session.SessionID);
             mydatabase.AddInParameter(cmd, "ip", DbType.String, ip);
             mydatabase.AddInParameter(cmd, "url", DbType.String, url);
             mydatabase.AddInParameter(cmd, "timestamp", DbType.DateTime, timestamp);
@@ -103,8 +106,8 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
 
             mydatabase.ExecuteNonQuery(cmd);
 
-            // The timestamp is formatted with the current culture and parsed back on load.
-            return ip + '@' + url + '@' + timestamp;
+            // The timestamp keeps its ticks, as in session mode, and is parsed back on load.
+            return ip + '@' + url + '@' + timestamp.ToString("o");
 
         }
 
@@ -116,8 +119,8 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
             // The address must match exactly.
             if (context.Request.UserHostAddress.ToString().Equals(ip))
             {
-                // The path is cut after the first "aspx", as on save, and compared ignoring case.
-                string ourl = context.Request.RawUrl.Substring(0, context.Request.RawUrl.IndexOf("aspx") + 4);
+                // The page's path, as on save, compared ignoring case.
+                string ourl = context.Request.FilePath;
 
                 if (ourl.ToLower().Equals(url.ToLower()))
                 {
