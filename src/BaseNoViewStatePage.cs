@@ -30,11 +30,11 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
             object viewState;
 
             string receivedViewStateIndex = Request.Form["__VSTATE"];
-            string[] strs = receivedViewStateIndex.Split('@');
+            string[] keyParts = receivedViewStateIndex.Split('@');
             byte[] viewStateBytes = null;
 
             // Only the address and page are checked. The time part is not compared here.
-            if (Util.ValidateKey(this.Context, strs[0], strs[1]))
+            if (Util.ValidateKey(this.Context, keyParts[0], keyParts[1]))
             {
                 switch(Util.GetMode().ToLower())
                 {
@@ -60,7 +60,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
                         break;
 
                     case"database":
-                        viewStateBytes = Convert.FromBase64String(Util.GetViewState(strs[0],strs[1],DateTime.Parse(strs[2])));
+                        viewStateBytes = Convert.FromBase64String(Util.GetViewState(keyParts[0],keyParts[1],DateTime.Parse(keyParts[2])));
 
                         break;
                 }

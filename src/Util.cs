@@ -120,9 +120,9 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
             if (context.Request.UserHostAddress.ToString().Equals(ip))
             {
                 // The page's path, as on save, compared ignoring case.
-                string ourl = context.Request.FilePath;
+                string requestUrl = context.Request.FilePath;
 
-                if (ourl.ToLower().Equals(url.ToLower()))
+                if (requestUrl.ToLower().Equals(url.ToLower()))
                 {
                     r = true;
                 }
