@@ -119,7 +119,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
 
                     // The key keeps time to the tick, so two saves of one page from one address
                     // get two keys.
-                    viewStateIndex = Request.UserHostAddress.ToString() + '@' + url + '@' + DateTime.Now.ToString("o");
+                    viewStateIndex = Request.UserHostAddress + '@' + url + '@' + DateTime.Now.ToString("o");
 
                     KeyValuePair<string, string> p = new KeyValuePair<string, string>(viewStateIndex, viewStateBase64);
 
@@ -134,7 +134,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
 
                     // The key comes back in the same address@page@time form that the session
                     // branch builds.
-                    viewStateIndex = Util.AddViewState(Request.UserHostAddress.ToString(), url, DateTime.Now, viewStateBase64);
+                    viewStateIndex = Util.AddViewState(Request.UserHostAddress, url, DateTime.Now, viewStateBase64);
                     
                     break;
 

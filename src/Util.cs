@@ -117,7 +117,7 @@ namespace PeldaVel.Biz.UI.ViewStateEliminator
             bool r = false;
 
             // The address must match exactly.
-            if (context.Request.UserHostAddress.ToString().Equals(ip))
+            if (context.Request.UserHostAddress.Equals(ip))
             {
                 // The page's path, as on save, compared ignoring case.
                 string requestUrl = context.Request.FilePath;
